@@ -61,7 +61,7 @@ namespace GalviNix.Legacy.Core {
             if (TlsHttp.NeedsManagedTls) return SendManaged(method, path, body, auth);
             var res = new ApiResult();
             try {
-                var req = (HttpWebRequest)WebRequest.Create("https://api.pos-service.example" + path);
+                var req = (HttpWebRequest)WebRequest.Create(Config.ApiUrl + path);
                 req.Method = method;
                 req.Accept = "application/json";
                 req.Timeout = 20000;
@@ -101,8 +101,8 @@ namespace GalviNix.Legacy.Core {
                 // Only POST sends a body here; every other method, PATCH included, is sent as a
                 // GET without its body.
                 TlsResp r = method == "POST"
-                    ? TlsHttp.Post("https://api.pos-service.example" + path, bytes, "application/json", 20000, headers)
-                    : TlsHttp.Get("https://api.pos-service.example" + path, 20000, headers);
+                    ? TlsHttp.Post(Config.ApiUrl + path, bytes, "application/json", 20000, headers)
+                    : TlsHttp.Get(Config.ApiUrl + path, 20000, headers);
                 res.Code = r.Code;
                 try { res.Body = Json.Parse(r.Text); } catch { res.Body = new Dictionary<string, object>(); }
                 res.Ok = res.Code >= 200 && res.Code < 300;

@@ -10,6 +10,15 @@ using GalviNix.Legacy.Peripherals;
 using GalviNix.Legacy.Printing;
 
 namespace GalviNix.Legacy.Core {
+    public class TicketItem { public string Name; public decimal Qty, UnitPrice, LineTotal; }
+    public class TicketCtx {
+        public List<TicketItem> Basket = new List<TicketItem>();
+        public decimal Total; public DateTime When;
+        public string CashierCode, TicketNumber, ClientName, PaymentMedia, QrUrl;
+        public int LoyaltyBefore, LoyaltyAfter;
+        public List<string> PaymentInfo = new List<string>(), FiscalInfo = new List<string>();
+    }
+
     /// <summary>
     /// Templating ticket fac-simile : balises simples `%nom%`, conditionnelles `%if_X%...%end_X%`,
     /// séparateurs `%X-separator%` (X = caractère répété),

@@ -4,6 +4,8 @@ using System.Windows.Forms;
 
 namespace GalviNix.Legacy.UI
 {
+    public class PayResult { public bool Ok; public string Method; public decimal Cash, Card, Other, Change; public string OtherLabel; }
+
     /// <summary>Fenêtre de paiement : espèces, carte, mixte ou autre. Les espèces doivent couvrir le total.</summary>
     public static class PaymentDialog
     {

@@ -4,6 +4,8 @@ using System.Windows.Forms;
 
 namespace GalviNix.Legacy.UI
 {
+    public class DiscountResult { public bool Ok, Remove; public string Type; public decimal Value; }
+
     /// <summary>Remise sur la commande en % ou en € (raccourcis rapides).</summary>
     public static class RemiseDialog
     {
