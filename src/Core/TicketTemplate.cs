@@ -264,7 +264,7 @@ namespace GalviNix.Legacy.Core {
         /// Example: 12.5m gives "12,50 EUR"; the invariant culture makes the comma replacement
         /// predictable.
         /// </summary>
-        static string Money(decimal n) { return n.ToString("0.00", CultureInfo.InvariantCulture).Replace('.', ',') + " EUR"; }
+        public static string Money(decimal n) { return n.ToString("0.00", CultureInfo.InvariantCulture).Replace('.', ',') + " EUR"; }
 
         static bool IsBold(string s) { return Regex.IsMatch(s ?? "", @"<b>", RegexOptions.IgnoreCase); }
         static string StripTags(string s) { return Regex.Replace(s ?? "", "<[^>]+>", "").Trim(); }

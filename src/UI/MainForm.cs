@@ -50,7 +50,7 @@ namespace GalviNix.Legacy.UI
             Controls.Add(_products); Controls.Add(right); Controls.Add(header);
             // Le catalogue arrive par la synchro en arrière-plan : les tuiles sont relues à chaque activation.
             Activated += (s, e) => LoadProducts();
-            Load += (s, e) => ShowOrder();
+            Load += (s, e) => { LoadProducts(); ShowOrder(); };
         }
 
         void Tile(string text, Action act)
@@ -255,10 +255,10 @@ namespace GalviNix.Legacy.UI
                 ctx.Basket.Add(new TicketItem { Name = F(it, "name"), Qty = Num(it, "qty"), UnitPrice = Num(it, "unit_price"), LineTotal = Num(it, "qty") * Num(it, "unit_price") });
             if (promo > 0) ctx.Basket.Add(new TicketItem { Name = "Promotions", Qty = 1, LineTotal = -promo });
             if (disc > 0) ctx.Basket.Add(new TicketItem { Name = "Remise", Qty = 1, LineTotal = -disc });
-            if (cash > 0) ctx.PaymentInfo.Add("Especes : " + Money(cash));
-            if (card > 0) ctx.PaymentInfo.Add("Carte : " + Money(card));
-            if (other > 0) ctx.PaymentInfo.Add(string.Join(", ", pays.Where(p => p.Other > 0).Select(p => p.OtherLabel)) + " : " + Money(other));
-            if (change > 0) ctx.PaymentInfo.Add("Rendu : " + Money(change));
+            if (cash > 0) ctx.PaymentInfo.Add("Especes : " + TicketTemplate.Money(cash));
+            if (card > 0) ctx.PaymentInfo.Add("Carte : " + TicketTemplate.Money(card));
+            if (other > 0) ctx.PaymentInfo.Add(string.Join(", ", pays.Where(p => p.Other > 0).Select(p => p.OtherLabel)) + " : " + TicketTemplate.Money(other));
+            if (change > 0) ctx.PaymentInfo.Add("Rendu : " + TicketTemplate.Money(change));
             if (_client != null)
             {
                 // Un point de fidélité par euro entier payé.
