@@ -20,6 +20,7 @@ namespace GalviNix.Legacy.UI
         readonly ListBox _lines = new ListBox { Dock = DockStyle.Fill, BorderStyle = BorderStyle.None, IntegralHeight = false, Font = Theme.UI(11f) };
         readonly Label _info = new Label { Dock = DockStyle.Top, Height = 28, ForeColor = Theme.Muted, Font = Theme.UI(10.5f) };
         readonly Label _due = new Label { Dock = DockStyle.Bottom, Height = 56, Font = Theme.UI(22f, FontStyle.Bold), ForeColor = Theme.Primary, TextAlign = ContentAlignment.MiddleRight };
+        readonly Timer _timer = new Timer { Interval = 5000 };
         string _order, _table, _discType;
         decimal _discValue;
         int _guests;
@@ -27,7 +28,7 @@ namespace GalviNix.Legacy.UI
 
         public MainForm()
         {
-            Text = "GalviNix — Caisse"; FormBorderStyle = FormBorderStyle.None; WindowState = FormWindowState.Maximized;
+            Text = "GalviNix — Caisse"; FormBorderStyle = FormBorderStyle.None; WindowState = FormWindowState.Maximized; Size = new Size(1200, 760);
             StartPosition = FormStartPosition.CenterScreen; BackColor = Theme.Bg; Font = Theme.UI(10f); ForeColor = Theme.Text;
 
             var header = new Panel { Dock = DockStyle.Top, Height = 60, BackColor = Theme.Bg, Padding = new Padding(20, 14, 20, 6) };
@@ -48,9 +49,10 @@ namespace GalviNix.Legacy.UI
             Tile("Tiroir", ReceiptPrinter.OpenDrawer);
 
             Controls.Add(_products); Controls.Add(right); Controls.Add(header);
-            // Le catalogue arrive par la synchro en arrière-plan : les tuiles sont relues à chaque activation.
-            Activated += (s, e) => LoadProducts();
-            Load += (s, e) => { LoadProducts(); ShowOrder(); };
+            // Le catalogue arrive par la synchro en arrière-plan : les tuiles suivent le cache.
+            _timer.Tick += (s, e) => { if (_products.Controls.OfType<Button>().Count() != LocalCache.GetProducts().Count) LoadProducts(); };
+            Load += (s, e) => { LoadProducts(); ShowOrder(); _timer.Start(); };
+            FormClosed += (s, e) => _timer.Stop();
         }
 
         void Tile(string text, Action act)
