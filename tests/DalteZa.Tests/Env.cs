@@ -49,21 +49,29 @@ namespace DalteZa.Tests
             return p;
         }
 
+        /// <summary>Closes the period, a second after any payment made before (periods meet at a second's precision).</summary>
+        public static int NewPeriod()
+        {
+            System.Threading.Thread.Sleep(1100);
+            return GalviNix.Legacy.Core.ZService.PerformZ(false, false);
+        }
+
         /// <summary>Runs an action, then returns what the printer stand-in received meanwhile (its jobs land asynchronously).</summary>
         public static string Printed(Action act)
         {
-            long before = File.Exists(PrinterOut) ? new FileInfo(PrinterOut).Length : 0;
+            Func<long> size = () => File.Exists(PrinterOut) ? new FileInfo(PrinterOut).Length : 0;
+            long before = size(), last = before;
             act();
-            string got = "";
-            for (int i = 0; i < 50; i++)
+            // Jusqu'à ce que le fichier ne grandisse plus pendant 300 ms (5 s au plus).
+            for (int i = 0, still = 0; i < 50 && (last == before || still < 3); i++)
             {
                 System.Threading.Thread.Sleep(100);
-                if (!File.Exists(PrinterOut)) continue;
-                byte[] all = File.ReadAllBytes(PrinterOut);
-                got = Encoding.GetEncoding(858).GetString(all, (int)before, all.Length - (int)before);
-                if (got.Length > 0 && i > 2) break;
+                long now = size();
+                still = now == last ? still + 1 : 0;
+                last = now;
             }
-            return got;
+            byte[] all = File.Exists(PrinterOut) ? File.ReadAllBytes(PrinterOut) : new byte[0];
+            return Encoding.GetEncoding(858).GetString(all, (int)before, all.Length - (int)before);
         }
     }
 

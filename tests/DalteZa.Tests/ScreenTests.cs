@@ -49,7 +49,7 @@ namespace DalteZa.Tests
                 new Dictionary<string, object> { { "id", "p-salade" }, { "name", "Salade" }, { "price", 9.5 }, { "category_id", "cat-plats" } } });
             LocalCache.SaveTables(new[] { new Dictionary<string, object> { { "id", "t1" }, { "name", "1" } } });
             LocalCache.SavePromotions(new object[0]);
-            ZService.PerformZ(false, false);
+            NewPeriod();
             string ticket;
             using (var main = new MainForm())
             {

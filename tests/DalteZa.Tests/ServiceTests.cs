@@ -34,7 +34,7 @@ namespace DalteZa.Tests
         [Fact]
         public void ZClosingTakesTheServerNumberPrintsAndQueuesWhenRefused()
         {
-            int n1 = ZService.PerformZ(false, false);
+            int n1 = NewPeriod();
             Pay(4.20m);
             string z = Printed(() => Assert.Equal(n1 + 1, ZService.PerformZ(true)));
             Assert.Contains("CLOTURE Z #" + (n1 + 1), z);
