@@ -50,8 +50,6 @@ namespace DalteZa.Stubs
             }) { IsBackground = true }.Start();
         }
 
-        public void Stop() { _http.Stop(); }
-
         void Handle(HttpListenerContext ctx)
         {
             string path = ctx.Request.Url.AbsolutePath, method = ctx.Request.HttpMethod;

@@ -7,16 +7,30 @@ using System.Threading;
 
 namespace DalteZa.Stubs
 {
-    public class PrinterStub
+    public class PrinterStub : LoopbackServer
     {
-        readonly TcpListener _tcp;
         readonly string _file;
 
-        public PrinterStub(int port, string file)
+        public PrinterStub(int port, string file) : base(port) { _file = file; }
+
+        protected override void Serve(NetworkStream s)
         {
-            _tcp = new TcpListener(IPAddress.Loopback, port);
-            _file = file;
+            using (var job = new MemoryStream())
+            {
+                s.CopyTo(job);
+                lock (this) using (var f = new FileStream(_file, FileMode.Append)) job.WriteTo(f);
+            }
         }
+    }
+
+    /// <summary>A TCP server on 127.0.0.1 that serves one connection at a time on a background thread.</summary>
+    public abstract class LoopbackServer
+    {
+        readonly TcpListener _tcp;
+
+        protected LoopbackServer(int port) { _tcp = new TcpListener(IPAddress.Loopback, port); }
+
+        protected abstract void Serve(NetworkStream s);
 
         public void Start()
         {
@@ -29,15 +43,9 @@ namespace DalteZa.Stubs
                     try { c = _tcp.AcceptTcpClient(); } catch { return; }
                     using (c)
                     using (var s = c.GetStream())
-                    using (var job = new MemoryStream())
-                    {
-                        s.CopyTo(job);
-                        lock (this) using (var f = new FileStream(_file, FileMode.Append)) job.WriteTo(f);
-                    }
+                        try { Serve(s); } catch { /* a broken connection ends only itself */ }
                 }
             }) { IsBackground = true }.Start();
         }
-
-        public void Stop() { _tcp.Stop(); }
     }
 }

@@ -147,24 +147,24 @@ namespace DalteZa.Tests
             string id;
             using (var t = new TakeawayForm())
             {
-                Ui.Then(f => Ui.Click(f, "➕ Nouvelle commande"), f => { Ui.All<TextBox>(f).First().Text = " Léa "; Ui.Click(f, "Créer"); });
+                Ui.Then(f => Ui.Click(f, "➕ Nouvelle commande"), f => { Ui.All<TextBox>(f).First().Text = " Inès "; Ui.Click(f, "Créer"); });
                 Assert.Equal(DialogResult.OK, t.ShowDialog());
                 Ui.Check();
                 id = t.SelectedOrderId;
-                Assert.Equal("Léa", t.SelectedCustomer);
+                Assert.Equal("Inès", t.SelectedCustomer);
             }
             Store.AddItem(id, "p-soda", "Soda", 2, 3);
             string max = Store.CreateOrder("takeaway", null, "Max", "pos");
             using (var t = new TakeawayForm())
             {
-                Ui.Then(f => { Assert.Contains("6.00 €", Ui.Labels(Card(f, "🥡 Léa"))); Ui.Click(Card(f, "🥡 Léa"), "Reprendre"); });
+                Ui.Then(f => { Assert.Contains("6.00 €", Ui.Labels(Card(f, "🥡 Inès"))); Ui.Click(Card(f, "🥡 Inès"), "Reprendre"); });
                 Assert.Equal(DialogResult.OK, t.ShowDialog());
                 Ui.Check();
                 Assert.Equal(id, t.SelectedOrderId);
             }
             using (var t = new TakeawayForm())
             {
-                Ui.Then(f => { Ui.Click(Card(f, "🥡 Léa"), "✓"); Ui.Click(Card(f, "🥡 Max"), "✕"); f.Close(); });
+                Ui.Then(f => { Ui.Click(Card(f, "🥡 Inès"), "✓"); Ui.Click(Card(f, "🥡 Max"), "✕"); f.Close(); });
                 t.ShowDialog();
                 Ui.Check();
             }
