@@ -44,7 +44,8 @@ namespace GalviNix.Legacy.Net
             _udp.Client.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReuseAddress, true);
             _udp.Client.Bind(new IPEndPoint(IPAddress.Any, port));
             _udp.EnableBroadcast = true;
-            var target = new IPEndPoint(IPAddress.Parse(Db.GetSetting("peer.address") ?? "255.255.255.255"), port);
+            string address = Db.GetSetting("peer.address");
+            var target = new IPEndPoint(IPAddress.Parse(string.IsNullOrEmpty(address) ? "255.255.255.255" : address), port);
             new Thread(Listen) { IsBackground = true, Name = "PeerLan" }.Start();
             _timer = new Timer(delegate { try { Announce(target); } catch { } }, null, 0, 5000);
         }

@@ -93,7 +93,8 @@ namespace GalviNix.Legacy.UI
         /// <summary>Amount due: lines less promotions, less the discount (percent of the rest or fixed), never below 0.</summary>
         decimal Due(List<Dictionary<string, object>> items, out decimal promo, out decimal disc)
         {
-            var cats = LocalCache.GetProducts().ToDictionary(p => F(p, "id"), p => F(p, "category_id"));
+            var cats = new Dictionary<string, string>();
+            foreach (var p in LocalCache.GetProducts()) cats[F(p, "id")] = F(p, "category_id");
             decimal sub = 0;
             var cart = new List<PromoLine>();
             foreach (var it in items)
