@@ -101,7 +101,7 @@ namespace GalviNix.Legacy.UI
             {
                 string cat; cats.TryGetValue(F(it, "product_id"), out cat);
                 cart.Add(new PromoLine { ProductId = F(it, "product_id"), CategoryId = cat, Price = Num(it, "unit_price"), Qty = (int)Num(it, "qty") });
-                sub += Num(it, "qty") * Num(it, "unit_price");
+                sub += LineTotal(it);
             }
             promo = PromoEngine.Compute(cart).Total;
             decimal rest = sub - promo;
@@ -111,7 +111,7 @@ namespace GalviNix.Legacy.UI
 
         List<string> Lines(List<Dictionary<string, object>> items, decimal promo, decimal disc)
         {
-            var l = items.Select(it => F(it, "qty") + " × " + F(it, "name") + "  " + Money(Num(it, "qty") * Num(it, "unit_price"))).ToList();
+            var l = items.Select(it => F(it, "qty") + " × " + F(it, "name") + "  " + Money(LineTotal(it))).ToList();
             if (promo > 0) l.Add("Promotions  -" + Money(promo));
             if (disc > 0) l.Add("Remise  -" + Money(disc));
             return l;
@@ -217,7 +217,7 @@ namespace GalviNix.Legacy.UI
             decimal promo, disc;
             var items = Items();
             if (items.Count == 0) return;
-            var parts = SplitDialog.Ask(items.Select(it => new KeyValuePair<string, decimal>(F(it, "name"), Num(it, "qty") * Num(it, "unit_price"))).ToList(), Due(items, out promo, out disc));
+            var parts = SplitDialog.Ask(items.Select(it => new KeyValuePair<string, decimal>(F(it, "name"), LineTotal(it))).ToList(), Due(items, out promo, out disc));
             if (parts == null) return;
             var pays = new List<PayResult>();
             for (int i = 0; i < parts.Length; i++)
@@ -255,7 +255,7 @@ namespace GalviNix.Legacy.UI
                 PaymentMedia = string.Join(" + ", pays.Select(p => p.Method).Distinct())
             };
             foreach (var it in items)
-                ctx.Basket.Add(new TicketItem { Name = F(it, "name"), Qty = Num(it, "qty"), UnitPrice = Num(it, "unit_price"), LineTotal = Num(it, "qty") * Num(it, "unit_price") });
+                ctx.Basket.Add(new TicketItem { Name = F(it, "name"), Qty = Num(it, "qty"), UnitPrice = Num(it, "unit_price"), LineTotal = LineTotal(it) });
             if (promo > 0) ctx.Basket.Add(new TicketItem { Name = "Promotions", Qty = 1, LineTotal = -promo });
             if (disc > 0) ctx.Basket.Add(new TicketItem { Name = "Remise", Qty = 1, LineTotal = -disc });
             if (cash > 0) ctx.PaymentInfo.Add("Especes : " + TicketTemplate.Money(cash));
@@ -276,6 +276,7 @@ namespace GalviNix.Legacy.UI
             ShowOrder();
         }
 
+        static decimal LineTotal(Dictionary<string, object> it) { return Num(it, "qty") * Num(it, "unit_price"); }
         static string Money(decimal v) { return v.ToString("0.00", CultureInfo.InvariantCulture) + " €"; }
         static string F(Dictionary<string, object> m, string k) { object v; return (m != null && m.TryGetValue(k, out v) && v != null) ? v.ToString() : ""; }
         static decimal Num(Dictionary<string, object> m, string k) { decimal v; return decimal.TryParse(F(m, k), NumberStyles.Any, CultureInfo.InvariantCulture, out v) ? v : 0m; }
