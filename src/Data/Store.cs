@@ -48,6 +48,13 @@ namespace GalviNix.Legacy.Data
                              "FROM orders o WHERE o.status = 'open' ORDER BY o.created_at, o.rowid");
         }
 
+        /// <summary>The table's most recent unpaid order ('open', or 'ready' after the kitchen), or null.</summary>
+        public static string UnpaidTableOrder(string tableId)
+        {
+            var rows = Sql.Query("SELECT id FROM orders WHERE table_id = @p0 AND status IN ('open', 'ready') ORDER BY created_at DESC, rowid DESC LIMIT 1", tableId);
+            return rows.Count > 0 ? rows[0]["id"].ToString() : null;
+        }
+
         public static void SetOrderStatus(string id, string status)
         {
             Sql.Exec("UPDATE orders SET status = @p1 WHERE id = @p0", id, status);

@@ -21,7 +21,7 @@ namespace GalviNix.Legacy.UI
         readonly Label _info = new Label { Dock = DockStyle.Top, Height = 28, ForeColor = Theme.Muted, Font = Theme.UI(10.5f) };
         readonly Label _due = new Label { Dock = DockStyle.Bottom, Height = 56, Font = Theme.UI(22f, FontStyle.Bold), ForeColor = Theme.Primary, TextAlign = ContentAlignment.MiddleRight };
         readonly Timer _timer = new Timer { Interval = 5000 };
-        string _order, _table, _discType;
+        string _order, _table, _tableName, _takeaway, _discType;
         decimal _discValue;
         int _guests;
         Dictionary<string, object> _client;
@@ -124,9 +124,15 @@ namespace GalviNix.Legacy.UI
             decimal due = Due(items, out promo, out disc);
             _lines.Items.Clear();
             foreach (string s in Lines(items, promo, disc)) _lines.Items.Add(s);
-            _info.Text = (_table != null ? "Table " + _table + " · " + _guests + " couverts" : _order != null ? "Comptoir" : "Nouvelle vente")
-                + (_client != null ? " · " + F(_client, "full_name") : "");
+            _info.Text = Place() + (_client != null ? " · " + F(_client, "full_name") : "");
             _due.Text = "À payer : " + Money(due);
+        }
+
+        /// <summary>Where the order stands: the table's name (and guests, when known), the takeaway client, or the counter.</summary>
+        string Place()
+        {
+            return _table != null ? "Table " + _tableName + (_guests > 0 ? " · " + _guests + " couverts" : "")
+                : _takeaway != null ? "À emporter" + (_takeaway != "" ? " · " + _takeaway : "") : _order != null ? "Comptoir" : "Nouvelle vente";
         }
 
         void OpenTable()
@@ -135,10 +141,12 @@ namespace GalviNix.Legacy.UI
             var free = LocalCache.GetTables().Where(t => !busy.Contains(F(t, "id"))).ToList();
             var table = Pick("Tables libres", free);
             if (table == null || !Store.On) return;
-            int guests = GuestsDialog.Ask(2, F(table, "name"));
+            // The table's unpaid order is resumed with its lines; guests are asked only for a new one.
+            string open = Store.UnpaidTableOrder(F(table, "id"));
+            int guests = open != null ? 0 : GuestsDialog.Ask(2, F(table, "name"));
             if (guests < 0) return;
-            _table = F(table, "id"); _guests = guests;
-            _order = Store.CreateOrder("dine-in", _table, null, "pos");
+            _table = F(table, "id"); _tableName = F(table, "name"); _guests = guests; _takeaway = null;
+            _order = open ?? Store.CreateOrder("dine-in", _table, null, "pos");
             Peer.Broadcast(_table, true);
             ShowOrder();
         }
@@ -169,7 +177,7 @@ namespace GalviNix.Legacy.UI
         void Takeaway()
         {
             using (var f = new TakeawayForm())
-                if (f.ShowDialog() == DialogResult.OK) { _order = f.SelectedOrderId; _table = null; ShowOrder(); }
+                if (f.ShowDialog() == DialogResult.OK) { _order = f.SelectedOrderId; _takeaway = f.SelectedCustomer; _table = null; ShowOrder(); }
         }
 
         void Fuel()
@@ -199,7 +207,7 @@ namespace GalviNix.Legacy.UI
             if (items.Count == 0) return;
             decimal due = Due(items, out promo, out disc);
             var lines = Lines(items, promo, disc);
-            if (AdditionPreview.Show(lines, due, _table != null ? "Table " + _table : "Comptoir"))
+            if (AdditionPreview.Show(lines, due, Place()))
                 ReceiptPrinter.PrintTicket("ADDITION", lines.ToArray(), "TOTAL  " + Money(due));
         }
 
@@ -217,7 +225,12 @@ namespace GalviNix.Legacy.UI
             decimal promo, disc;
             var items = Items();
             if (items.Count == 0) return;
-            var parts = SplitDialog.Ask(items.Select(it => new KeyValuePair<string, decimal>(F(it, "name"), LineTotal(it))).ToList(), Due(items, out promo, out disc));
+            decimal due = Due(items, out promo, out disc);
+            // Every line of the bill, promotions and discount as negative lines, so the per-item parts add up to the amount due.
+            var lines = items.Select(it => new KeyValuePair<string, decimal>(F(it, "name"), LineTotal(it))).ToList();
+            if (promo > 0) lines.Add(new KeyValuePair<string, decimal>("Promotions", -promo));
+            if (disc > 0) lines.Add(new KeyValuePair<string, decimal>("Remise", -disc));
+            var parts = SplitDialog.Ask(lines, due);
             if (parts == null) return;
             var pays = new List<PayResult>();
             for (int i = 0; i < parts.Length; i++)
@@ -272,7 +285,7 @@ namespace GalviNix.Legacy.UI
             TicketTemplate.Print(ctx);
             if (cash > 0) ReceiptPrinter.OpenDrawer();
             Peer.Broadcast(_table, false);
-            _order = null; _table = null; _discType = null; _discValue = 0; _client = null;
+            _order = null; _table = null; _takeaway = null; _discType = null; _discValue = 0; _client = null;
             ShowOrder();
         }
 

@@ -47,6 +47,7 @@ namespace DalteZa.Tests
             LocalCache.SaveCatalog(new object[0], new[] {
                 new Dictionary<string, object> { { "id", "p-burger" }, { "name", "Burger" }, { "price", 12 }, { "category_id", "cat-plats" } },
                 new Dictionary<string, object> { { "id", "p-salade" }, { "name", "Salade" }, { "price", 9.5 }, { "category_id", "cat-plats" } } });
+            foreach (var o in Store.OpenOrders()) Store.SetOrderStatus(F(o, "id"), "closed");
             LocalCache.SaveTables(new[] { new Dictionary<string, object> { { "id", "t1" }, { "name", "1" } } });
             LocalCache.SavePromotions(new object[0]);
             NewPeriod();
@@ -58,6 +59,15 @@ namespace DalteZa.Tests
                 Ui.Click(main, "Table");
                 Assert.Contains("t1", PeerLan.LocalOccupied);
                 Ui.Click(main, "Burger"); Ui.Click(main, "Salade");
+                Assert.Contains("Table 1 · 2 couverts", Ui.Labels(main));
+                // Another sale meanwhile, then the table's order (ready in the kitchen) is taken back with its lines.
+                Ui.Then(f => Ui.Click(f, "➕ Nouvelle commande"), f => { Ui.All<TextBox>(f).First().Text = "Paul"; Ui.Click(f, "Créer"); });
+                Ui.Click(main, "À emporter");
+                Assert.Contains("À emporter · Paul", Ui.Labels(main));
+                Store.SetOrderStatus(F(Store.OpenOrders().Last(o => F(o, "table_id") == "t1"), "id"), "ready");
+                Ui.Then(f => Ui.Click(f, "1"));
+                Ui.Click(main, "Table");
+                Assert.Contains("À payer : 21.50 €", Ui.Labels(main));
                 Ui.Then(f => { Ui.Click(f, "10"); Ui.Click(f, "Appliquer"); });
                 Ui.Click(main, "Remise");
                 Assert.Contains("À payer : 19.35 €", Ui.Labels(main));   // (12 + 9,50) - 10 %
@@ -122,7 +132,10 @@ namespace DalteZa.Tests
         [Fact]
         public void SelfOrdersAreValidatedIntoLocalOrdersOrRefusedAfterConfirmation()
         {
-            string after = null;
+            LocalCache.SaveTables(new[] { new Dictionary<string, object> { { "id", "t2" }, { "name", "2" } } });
+            LocalCache.SavePromotions(new object[0]);
+            NewPeriod();
+            string after = null, ticket;
             Ui.Then(f =>
             {
                 Assert.Contains("📝 Sans oignons", Ui.Labels(f));
@@ -139,6 +152,29 @@ namespace DalteZa.Tests
             Assert.Equal("15", F(o, "total"));
             Assert.DoesNotContain(Store.OpenOrders(), x => F(x, "table_id") == "t3");
             Assert.Equal(404, ApiClient.Post("/api/pos/selforder/qr-1001/resolve", new { action = "validate" }).Code);
+            // The register takes the table's order back and pays it per item: the discount goes with the first share.
+            using (var main = new MainForm())
+            {
+                main.Show(); Application.DoEvents();
+                Ui.Then(f => Ui.Click(f, "2"));
+                Ui.Click(main, "Table");
+                Ui.Then(f => { Ui.Click(f, "Montant"); Ui.Click(f, "5"); Ui.Click(f, "Appliquer"); });
+                Ui.Click(main, "Remise");
+                ticket = Printed(() =>
+                {
+                    Ui.Then(f => { Ui.Click(f, "Par article"); Ui.All<ComboBox>(f).ElementAt(1).SelectedIndex = 1; Ui.Click(f, "Encaisser"); },
+                            f => { Ui.Click(f, "Exact"); Ui.Click(f, "Valider"); },
+                            f => { Ui.Click(f, "Carte"); Ui.Click(f, "Valider"); }, f => Ui.Click(f, "✓ En ordre"));
+                    Ui.Click(main, "Groupe");
+                });
+                Ui.Check();
+            }
+            Assert.Matches("TOTAL +10,00 EUR", ticket);
+            Assert.Contains("Especes : 7,00 EUR", ticket);
+            Assert.Contains("Carte : 3,00 EUR", ticket);
+            string z = Printed(() => ZService.PerformZ(false));
+            Assert.Contains("Tickets : 1", z);
+            Assert.Contains("TOTAL NET  10.00 EUR", z);
         }
 
         [Fact]
