@@ -98,10 +98,10 @@ namespace GalviNix.Legacy.Core {
                 Dictionary<string, string> headers = new Dictionary<string, string>();
                 if (auth && !string.IsNullOrEmpty(Config.PosToken)) headers["X-POS-Token"] = Config.PosToken;
                 byte[] bytes = body != null ? Encoding.UTF8.GetBytes(Json.Stringify(body)) : null;
-                // Only POST sends a body here; every other method, PATCH included, is sent as a
-                // GET without its body.
+                // POST and PATCH go with their method and body; GET goes as it is.
                 TlsResp r = method == "POST"
                     ? TlsHttp.Post(Config.ApiUrl + path, bytes, "application/json", 20000, headers)
+                    : method == "PATCH" ? TlsHttp.Patch(Config.ApiUrl + path, bytes, "application/json", 20000, headers)
                     : TlsHttp.Get(Config.ApiUrl + path, 20000, headers);
                 res.Code = r.Code;
                 try { res.Body = Json.Parse(r.Text); } catch { res.Body = new Dictionary<string, object>(); }

@@ -21,6 +21,7 @@ namespace GalviNix.Legacy.Core {
 
         public static TlsResp Get(string url, int timeoutMs, Dictionary<string, string> headers) { return Send("GET", url, null, null, timeoutMs, headers); }
         public static TlsResp Post(string url, byte[] body, string contentType, int timeoutMs, Dictionary<string, string> headers) { return Send("POST", url, body, contentType, timeoutMs, headers); }
+        public static TlsResp Patch(string url, byte[] body, string contentType, int timeoutMs, Dictionary<string, string> headers) { return Send("PATCH", url, body, contentType, timeoutMs, headers); }
 
         static TlsResp Send(string method, string url, byte[] body, string contentType, int timeoutMs, Dictionary<string, string> headers) {
             var uri = new Uri(url);

@@ -61,7 +61,11 @@ namespace DalteZa.Tests
                             ssl.AuthenticateAsServer(cert, false, SslProtocols.Tls12, false);
                             var head = new StringBuilder();
                             while (!head.ToString().EndsWith("\r\n\r\n")) head.Append((char)ssl.ReadByte());
-                            string answer = head.ToString().Contains("X-POS-Token: token-A") ? "{\"tables\":[{\"id\":\"t1\"}]}" : "{}";
+                            var length = System.Text.RegularExpressions.Regex.Match(head.ToString(), "Content-Length: (\\d+)");
+                            var body = new byte[length.Success ? int.Parse(length.Groups[1].Value) : 0];
+                            for (int n = 0; n < body.Length; ) n += ssl.Read(body, n, body.Length - n);
+                            string answer = head.ToString().StartsWith("PATCH ") ? "{\"patched\":" + Encoding.UTF8.GetString(body) + "}"
+                                : head.ToString().Contains("X-POS-Token: token-A") ? "{\"tables\":[{\"id\":\"t1\"}]}" : "{}";
                             byte[] b = Encoding.ASCII.GetBytes("HTTP/1.1 200 OK\r\nContent-Type: application/json\r\nTransfer-Encoding: chunked\r\n\r\n"
                                 + answer.Length.ToString("x") + "\r\n" + answer + "\r\n0\r\n\r\n");
                             ssl.Write(b, 0, b.Length);
@@ -84,11 +88,13 @@ namespace DalteZa.Tests
             {
                 ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls;  // runtime sans TLS 1.2
                 Assert.True(TlsHttp.NeedsManagedTls);
-                int port = Serve(trusted, 2);
+                int port = Serve(trusted, 3);
                 Db.SetSetting("api.url", "https://localhost:" + port);
                 var r = ApiClient.Get("/api/pos/tables");
                 Assert.True(r.Ok, r.Error);
                 Assert.Equal("t1", ApiClient.GetList("/api/pos/tables", "tables")[0]["id"]);
+                r = ApiClient.Patch("/api/pos/orders/o1", new { status = "ready" });               // PATCH part avec sa méthode et son corps
+                Assert.Equal("ready", ((System.Collections.Generic.Dictionary<string, object>)r.Body["patched"])["status"]);
 
                 Db.SetSetting("api.url", "https://127.0.0.1:" + Serve(trusted, 1));             // nom d'hôte absent du certificat
                 Assert.NotNull(ApiClient.Get("/api/pos/tables").Error);
