@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.Net.Sockets;
 using System.Text;
 using GalviNix.Legacy.Data;
@@ -37,7 +38,7 @@ namespace GalviNix.Legacy.Payments
                         var buf = new byte[4096];
                         int n = ns.Read(buf, 0, buf.Length);
                         r.Raw = Encoding.ASCII.GetString(buf, 0, Math.Max(0, n));
-                        r.Approved = r.Raw.Contains("00") || r.Raw.IndexOf("APPROVED", StringComparison.OrdinalIgnoreCase) >= 0;
+                        r.Approved = Code00(r.Raw) || r.Raw.IndexOf("APPROVED", StringComparison.OrdinalIgnoreCase) >= 0;
                     }
                 }
             }
@@ -48,6 +49,17 @@ namespace GalviNix.Legacy.Payments
         private static string Tlv(string tag, string val)
         {
             return tag + val.Length.ToString("D3") + val;
+        }
+
+        /// <summary>Result code "00": the whole answer, or the value of one of its fields (tag, 3-digit length, value),
+        /// not two zeros anywhere in an echoed amount or a length.</summary>
+        private static bool Code00(string raw)
+        {
+            if (raw.Trim() == "00") return true;
+            int len;
+            for (int i = 0; i + 5 <= raw.Length && int.TryParse(raw.Substring(i + 2, 3), NumberStyles.None, CultureInfo.InvariantCulture, out len) && i + 5 + len <= raw.Length; i += 5 + len)
+                if (raw.Substring(i + 5, len) == "00") return true;
+            return false;
         }
     }
 }

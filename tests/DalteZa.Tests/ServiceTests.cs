@@ -124,6 +124,16 @@ namespace DalteZa.Tests
             finally { Db.SetSetting("payterm.port", TerminalPort.ToString()); }
             Assert.False(r.Approved);
             Assert.NotNull(r.Error);
+            // Un refus qui renvoie le montant (des zéros dedans) reste un refus ; le code 00 en champ approuve.
+            foreach (var answer in new[] { "RC00205CB012000000015000", "RC00200CB012000000015000" })
+            {
+                var l = new TcpListener(IPAddress.Loopback, 0);
+                l.Start();
+                new Thread(() => { using (var c = l.AcceptTcpClient()) { c.GetStream().Read(new byte[4096], 0, 4096); c.GetStream().Write(Encoding.ASCII.GetBytes(answer), 0, answer.Length); } l.Stop(); }).Start();
+                Db.SetSetting("payterm.port", ((IPEndPoint)l.LocalEndpoint).Port.ToString());
+                try { Assert.Equal(answer.StartsWith("RC00200"), Ctep.Pay(15000).Approved); }
+                finally { Db.SetSetting("payterm.port", TerminalPort.ToString()); }
+            }
         }
 
         [Fact]
