@@ -50,7 +50,8 @@ namespace GalviNix.Legacy.UI
         {
             // Layout is suspended so adding many cards triggers a single relayout at the end.
             _grid.SuspendLayout();
-            _grid.Controls.Clear();
+            // The old cards are disposed, not just removed: the timer rebuilds them every 5 s.
+            while (_grid.Controls.Count > 0) _grid.Controls[0].Dispose();
             if (!Store.On)
             {
                 _grid.Controls.Add(new Label { Text = "Store local indisponible (SQLite absent).", AutoSize = true, ForeColor = Theme.Muted, Margin = new Padding(14) });

@@ -67,7 +67,7 @@ namespace GalviNix.Legacy.UI
         void LoadProducts()
         {
             _products.SuspendLayout();
-            _products.Controls.Clear();
+            while (_products.Controls.Count > 0) _products.Controls[0].Dispose();
             foreach (var p in LocalCache.GetProducts())
             {
                 var prod = p;

@@ -60,7 +60,8 @@ namespace GalviNix.Legacy.UI
             // pending orders and a failed fetch, which is why it mentions being offline.
             _list = ApiClient.GetList("/api/pos/selforder/pending", "orders");
             _grid.SuspendLayout();
-            _grid.Controls.Clear();
+            // The old cards are disposed, not just removed, so their handles do not pile up.
+            while (_grid.Controls.Count > 0) _grid.Controls[0].Dispose();
             foreach (Dictionary<string, object> o in _list)
                 _grid.Controls.Add(Card(o));
             if (_list.Count == 0)

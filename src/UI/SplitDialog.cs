@@ -46,8 +46,9 @@ namespace GalviNix.Legacy.UI
                 Action render = null;
                 render = delegate
                 {
-                    // Clearing detaches the shared NumericUpDown without disposing it, so the same
-                    // control and its value survive a mode switch.
+                    // The rows are disposed; clearing then detaches the shared NumericUpDown without
+                    // disposing it, so the same control and its value survive a mode switch.
+                    for (int i = area.Controls.Count - 1; i >= 0; i--) if (area.Controls[i] != nud) area.Controls[i].Dispose();
                     area.Controls.Clear();
                     // combos must hold only the current item rows, because the result is read from
                     // it after the dialog closes.

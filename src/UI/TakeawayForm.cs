@@ -50,7 +50,7 @@ public class TakeawayForm : Form {
     }
 
     private void Reload() {
-        _grid.SuspendLayout(); _grid.Controls.Clear();
+        _grid.SuspendLayout(); while (_grid.Controls.Count > 0) _grid.Controls[0].Dispose(); // old cards freed
         if (!Store.On) { _grid.Controls.Add(new Label { Text = "SQLite absent — store fichier.", AutoSize = true, ForeColor = Theme.Muted }); _grid.ResumeLayout(); return; }
         _list = Store.OpenOrders();
         int shown = 0;

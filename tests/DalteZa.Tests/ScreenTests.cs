@@ -119,7 +119,9 @@ namespace DalteZa.Tests
             {
                 titles = Ui.All<Label>(f).Where(l => l.Text.StartsWith("#")).Select(l => l.Text).ToList();
                 Assert.Contains("2 × Burger", Ui.Labels(f));
+                var card = Ui.Button(f, "Marquer prêt").Parent;
                 Ui.Click(f, "Marquer prêt");
+                Assert.True(card.IsDisposed);                                  // l'ancienne carte est libérée
                 Assert.Single(Ui.All<Button>(f), x => x.Text == "Marquer prêt");
                 f.Close();
             });
@@ -139,7 +141,9 @@ namespace DalteZa.Tests
             Ui.Then(f =>
             {
                 Assert.Contains("📝 Sans oignons", Ui.Labels(f));
-                Ui.Click(Card(f, "▦ QR · 2"), "✓ Valider");
+                var two = Card(f, "▦ QR · 2");
+                Ui.Click(two, "✓ Valider");
+                Assert.True(two.IsDisposed);
                 Ui.Click(Card(f, "▦ QR · 3"), "Refuser");
                 after = Ui.Labels(f);
                 f.Close();
@@ -200,7 +204,7 @@ namespace DalteZa.Tests
             }
             using (var t = new TakeawayForm())
             {
-                Ui.Then(f => { Ui.Click(Card(f, "🥡 Inès"), "✓"); Ui.Click(Card(f, "🥡 Max"), "✕"); f.Close(); });
+                Ui.Then(f => { var ines = Card(f, "🥡 Inès"); Ui.Click(ines, "✓"); Assert.True(ines.IsDisposed); Ui.Click(Card(f, "🥡 Max"), "✕"); f.Close(); });
                 t.ShowDialog();
                 Ui.Check();
             }
