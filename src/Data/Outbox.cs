@@ -11,48 +11,51 @@ namespace GalviNix.Legacy.Data
     public static class Outbox
     {
         static string F() { return Path.Combine(Db.DataDir, "outbox.json"); }
+        static readonly object Gate = new object(); // one reader or writer of the file at a time
 
         static List<object> Load()
         {
-            try
-            {
-                if (!File.Exists(F())) return new List<object>();
-                // If the file is not a JSON array, it reads as an empty queue. The next Save then
-                // overwrites those contents.
-                var a = Json.ParseAny(File.ReadAllText(F())) as object[];
-                return a != null ? new List<object>(a) : new List<object>();
-            }
-            catch { return new List<object>(); }
+            if (!File.Exists(F())) return new List<object>();
+            // A file that cannot be read or is not a JSON array throws instead of reading as an
+            // empty queue, so no Save overwrites what it still holds.
+            var a = Json.ParseAny(File.ReadAllText(F())) as object[];
+            if (a == null) throw new InvalidDataException(F() + " n'est pas une liste JSON");
+            return new List<object>(a);
         }
 
         static void Save(List<object> l)
         {
             try
             {
-                File.WriteAllText(F(), Json.Stringify(l));
+                // Written beside, then swapped in, so the file is never left half written.
+                File.WriteAllText(F() + ".tmp", Json.Stringify(l));
+                if (File.Exists(F())) File.Replace(F() + ".tmp", F(), null); else File.Move(F() + ".tmp", F());
             }
             catch { /* degraded: unsaved at worst */ }
         }
 
         public static void Enqueue(string path, object body)
         {
-            // Load, append and Save is not atomic. Two calls at once can lose one of the entries.
-            var l = Load();
-            l.Add(new Dictionary<string, object>
+            lock (Gate)
             {
-                { "id", Guid.NewGuid().ToString("N") }, { "path", path }, { "body", body },
-                { "ts", DateTime.UtcNow.ToString("o") }
-            });
-            Save(l);
+                var l = Load();
+                l.Add(new Dictionary<string, object>
+                {
+                    { "id", Guid.NewGuid().ToString("N") }, { "path", path }, { "body", body },
+                    { "ts", DateTime.UtcNow.ToString("o") }
+                });
+                Save(l);
+            }
         }
 
-        public static int Count() { return Load().Count; }
+        public static int Count() { lock (Gate) return Load().Count; }
 
         /// <summary>Try to push queued sales; keeps the ones that still fail.
         /// Returns the number flushed.</summary>
         public static int Flush()
         {
-            var l = Load();
+            List<object> l;
+            lock (Gate) l = Load();
             if (l.Count == 0) return 0;
             int done = 0;
             var keep = new List<object>();
@@ -71,8 +74,14 @@ namespace GalviNix.Legacy.Data
                 if (res.Ok) { done++; continue; }
                 keep.Add(o);
             }
-            // Anything enqueued while this loop runs is overwritten by this save.
-            Save(keep);
+            lock (Gate)
+            {
+                // Entries enqueued while the loop ran are kept after the failures: all that the
+                // file holds now and the loop did not read.
+                var read = new HashSet<string>(l.ConvertAll(Json.Stringify));
+                keep.AddRange(Load().FindAll(o => !read.Contains(Json.Stringify(o))));
+                Save(keep);
+            }
             return done;
         }
     }

@@ -78,7 +78,22 @@ namespace DalteZa.Tests
             try { Assert.Equal(0, Outbox.Flush()); }
             finally { Db.SetSetting("api.url", "http://127.0.0.1:" + ApiPort); }
             Assert.Equal(1, Outbox.Count());
-            System.IO.File.Delete(System.IO.Path.Combine(Db.DataDir, "outbox.json"));
+            // Ce qui est mis en file pendant un envoi lent survit à l'enregistrement de Flush.
+            int port = FreePort();
+            var slow = new HttpListener();
+            slow.Prefixes.Add("http://127.0.0.1:" + port + "/");
+            slow.Start();
+            new Thread(() => { var c = slow.GetContext(); Outbox.Enqueue("/api/pos/z-close", new { late = 1 }); c.Response.Close(); slow.Stop(); }).Start();
+            Db.SetSetting("api.url", "http://127.0.0.1:" + port);
+            try { Assert.Equal(1, Outbox.Flush()); }
+            finally { Db.SetSetting("api.url", "http://127.0.0.1:" + ApiPort); }
+            Assert.Equal(1, Outbox.Count());
+            // Un fichier écrit à moitié n'est ni lu comme une file vide ni écrasé par la nouvelle entrée.
+            string file = System.IO.Path.Combine(Db.DataDir, "outbox.json"), half = "[{\"id\":\"a\",\"path\":\"/api/pos/z-close\"";
+            System.IO.File.WriteAllText(file, half);
+            Assert.ThrowsAny<Exception>(() => Outbox.Enqueue("/api/pos/z-close", new { b = 1 }));
+            Assert.Equal(half, System.IO.File.ReadAllText(file));
+            System.IO.File.Delete(file);
         }
 
         [Fact]
