@@ -13,6 +13,7 @@ namespace GalviNix.Legacy.Core {
     /// </summary>
     public static class ZService {
         static System.Threading.Timer _timer;
+        static readonly object _tick = new object();
 
         /// <summary>Début de la période : dernière clôture Z (`z.last_at`), sinon minuit du jour.</summary>
         public static string PeriodFrom() {
@@ -81,8 +82,9 @@ namespace GalviNix.Legacy.Core {
             if (string.IsNullOrEmpty(Db.GetSetting("z.last_close_date")))
                 Db.SetSetting("z.last_close_date", DateTime.Now.ToString("yyyy-MM-dd")); // premier démarrage : pas de rétro-clôture
             // First check runs after 30 s, then every minute; exceptions are swallowed so the
-            // timer thread survives.
-            _timer = new System.Threading.Timer(delegate { try { Tick(); } catch { } }, null, 30000, 60000);
+            // timer thread survives. A tick that finds the last one still running (a slow push or
+            // print) is skipped, so one period is not closed twice.
+            _timer = new System.Threading.Timer(delegate { if (!Monitor.TryEnter(_tick)) return; try { Tick(); } catch { } finally { Monitor.Exit(_tick); } }, null, 30000, 60000);
         }
 
         static void Tick() {

@@ -55,14 +55,49 @@ namespace DalteZa.Tests
         [Fact]
         public void AutomaticZRunsOnceTheDayHasChanged()
         {
+            // Le premier envoi automatique reste ouvert 65 s : le contrôle suivant (à 90 s) tombe pendant l'envoi.
+            int port = FreePort(), pushes = 0;
+            bool released = false;
+            var slow = new HttpListener();
+            slow.Prefixes.Add("http://127.0.0.1:" + port + "/");
+            slow.Start();
+            new Thread(() =>
+            {
+                try
+                {
+                    for (;;)
+                    {
+                        var c = slow.GetContext();
+                        new Thread(() =>
+                        {
+                            bool auto = new System.IO.StreamReader(c.Request.InputStream).ReadToEnd().Contains("\"auto\":true");
+                            c.Response.StatusCode = auto ? 200 : 503;
+                            if (auto && Interlocked.Increment(ref pushes) == 1)
+                            {
+                                c.Response.ContentLength64 = 2;
+                                c.Response.OutputStream.WriteByte((byte)'{');
+                                Thread.Sleep(65000);
+                                c.Response.OutputStream.WriteByte((byte)'}');
+                                released = true;
+                            }
+                            c.Response.Close();
+                        }) { IsBackground = true }.Start();
+                    }
+                }
+                catch { }   // écoute arrêtée
+            }) { IsBackground = true }.Start();
+            Db.SetSetting("api.url", "http://127.0.0.1:" + port);
             Db.SetSetting("z.last_close_date", "2000-01-01");
             Pay(3m);
             string z = Printed(() =>
             {
-                ZService.StartAuto();   // premier contrôle après 30 s
-                for (int i = 0; i < 45 && Db.GetSetting("z.last_close_date") != DateTime.Now.ToString("yyyy-MM-dd"); i++) Thread.Sleep(1000);
+                ZService.StartAuto();   // premier contrôle après 30 s, puis toutes les minutes
+                for (int i = 0; i < 120 && !(released && Db.GetSetting("z.last_close_date") == DateTime.Now.ToString("yyyy-MM-dd")); i++) Thread.Sleep(1000);
             });
+            Db.SetSetting("api.url", "http://127.0.0.1:" + ApiPort);
+            slow.Stop();
             Assert.Contains("(cloture automatique)", z);
+            Assert.Equal(1, pushes);
         }
 
         [Fact]
