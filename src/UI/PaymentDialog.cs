@@ -142,7 +142,9 @@ namespace GalviNix.Legacy.UI
                         // With 20 cash on 37.40, Card is 17.40.
                         res.Cash = c1; res.Card = total - c1; break;
                     case "other":
-                        res.Other = total; res.OtherLabel = tbOtherLbl.Text.Trim(); break;
+                        // The amount typed is paid by the other means, up to the total; as in mixed,
+                        // the rest goes on card. With 5 typed on 12, Other is 5 and Card 7.
+                        res.Other = Math.Min(o1, total); res.Card = total - res.Other; res.OtherLabel = tbOtherLbl.Text.Trim(); break;
                 }
                 res.Ok = true;
                 return res;

@@ -79,6 +79,8 @@ namespace DalteZa.Tests
             Assert.True(r.Ok); Assert.Equal(12m, r.Card); Assert.Equal(0m, r.Cash);
             r = Ask(() => PaymentDialog.Ask(12m), f => { Ui.Click(f, "Autre"); Ui.All<TextBox>(f).First(t => t.Width == 360).Text = "Chèque"; Ui.Click(f, "Valider"); });
             Assert.Equal(12m, r.Other); Assert.Equal("Chèque", r.OtherLabel);
+            r = Ask(() => PaymentDialog.Ask(12m), f => { Ui.Click(f, "Autre"); Ui.All<TextBox>(f).First(t => t.Width == 180).Text = "5"; Ui.Click(f, "Valider"); });
+            Assert.Equal(5m, r.Other); Assert.Equal(7m, r.Card);
         }
 
         [Fact]
