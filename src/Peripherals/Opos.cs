@@ -77,9 +77,9 @@ namespace GalviNix.Legacy.Peripherals
             try
             {
                 dynamic d = obj;
-                // PrintNormal with station FPTR_S_RECEIPT (2)
-                d.PrintNormal(2, text);
-                return true;
+                // PrintNormal with station FPTR_S_RECEIPT (2); a failure (no paper…) comes back as a
+                // result code other than OPOS_SUCCESS (0), not as an exception.
+                return d.PrintNormal(2, text) == 0;
             }
             catch { return false; }
             finally { Opos.Close((object)obj); }
@@ -93,8 +93,7 @@ namespace GalviNix.Legacy.Peripherals
             try
             {
                 dynamic d = obj;
-                d.OpenDrawer();
-                return true;
+                return d.OpenDrawer() == 0;
             }
             catch { return false; }
             finally { Opos.Close((object)obj); }
@@ -109,8 +108,7 @@ namespace GalviNix.Legacy.Peripherals
             {
                 dynamic d = obj;
                 int w = 0;
-                d.ReadWeight(out w, 5000);
-                return w;
+                return d.ReadWeight(out w, 5000) == 0 ? w : -1;
             }
             catch { return -1; }
             finally { Opos.Close((object)obj); }
