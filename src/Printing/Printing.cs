@@ -157,7 +157,7 @@ namespace GalviNix.Legacy.Printing
                 DOCINFOA di = new DOCINFOA { pDocName = "GalviNix Ticket", pDataType = "RAW" };
                 // An early return here still runs the outer finally, so the handle is closed.
                 if (!StartDocPrinter(h, 1, di)) return false;
-                StartPagePrinter(h);
+                bool ok = StartPagePrinter(h);
                 // WritePrinter takes a pointer, so the managed array is copied into unmanaged
                 // memory and freed straight after the write.
                 IntPtr pUnmanagedBytes = Marshal.AllocCoTaskMem(data.Length);
@@ -165,7 +165,8 @@ namespace GalviNix.Legacy.Printing
                 {
                     Marshal.Copy(data, 0, pUnmanagedBytes, data.Length);
                     int written;
-                    WritePrinter(h, pUnmanagedBytes, data.Length, out written);
+                    // A refused page or write, or a short one, is reported as a failure.
+                    ok = ok && WritePrinter(h, pUnmanagedBytes, data.Length, out written) && written == data.Length;
                 }
                 finally
                 {
@@ -173,7 +174,7 @@ namespace GalviNix.Legacy.Printing
                 }
                 EndPagePrinter(h);
                 EndDocPrinter(h);
-                return true;
+                return ok;
             }
             finally
             {

@@ -86,9 +86,9 @@ namespace GalviNix.Legacy.UI
             int rowH = 20;
             // At most 6 item rows are drawn; the rest are summarised in a single line.
             int shown = Math.Min(items.Count, 6);
-            // Card height grows with the visible item rows and the note. Example: 4 items and a
-            // note give 150 + 4 × 20 + 24 = 254 pixels.
-            int h = 150 + shown * rowH + (customer == "" ? 0 : 24);
+            // Card height grows with the visible item rows, the overflow row and the note. Example:
+            // 4 items and a note give 150 + 4 × 20 + 24 = 254 pixels.
+            int h = 150 + shown * rowH + (items.Count > shown ? rowH : 0) + (customer == "" ? 0 : 24);
 
             Panel card = new Panel { Width = w, Height = h, Margin = new Padding(0, 0, 16, 16), BackColor = Theme.Surface };
             Theme.Round(card, 12);
@@ -103,8 +103,7 @@ namespace GalviNix.Legacy.UI
                 card.Controls.Add(new Label { Left = 16, Top = y, Width = w - 30, Height = rowH, Font = Theme.UI(10f), ForeColor = Theme.Text, Text = Qty(ApiClient.Field(it, "qty")) + " × " + ApiClient.Field(it, "name"), AutoEllipsis = true });
                 y += rowH;
             }
-            // The overflow line takes a row beyond the height computed above, relying on the spare
-            // space in the 150-pixel base.
+            // The overflow line takes the row reserved for it in the height above.
             if (items.Count > shown)
             {
                 card.Controls.Add(new Label { Left = 16, Top = y, AutoSize = true, Font = Theme.UI(9f, FontStyle.Italic), ForeColor = Theme.Muted, Text = "+ " + (items.Count - shown) + " article(s)…" });
