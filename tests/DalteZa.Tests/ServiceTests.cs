@@ -29,6 +29,15 @@ namespace DalteZa.Tests
             }
         }
         static string Occupy(string table, bool on) { return "{\"events\":[{\"event_type\":\"table." + (on ? "occupied" : "free") + "\",\"payload\":{\"table_id\":\"" + table + "\"}}]}"; }
+        /// <summary>An HTTP server on a free loopback port, for answers the cloud stand-in does not give.</summary>
+        static HttpListener Listen(out int port)
+        {
+            port = FreePort();
+            var l = new HttpListener();
+            l.Prefixes.Add("http://127.0.0.1:" + port + "/");
+            l.Start();
+            return l;
+        }
         static void Pay(decimal amount) { string o = Store.CreateOrder("counter", null, null, "pos"); Store.RecordPayment(o, amount, 0, 0); }
 
         [Fact]
@@ -56,11 +65,9 @@ namespace DalteZa.Tests
         public void AutomaticZRunsOnceTheDayHasChanged()
         {
             // Le premier envoi automatique reste ouvert 65 s : le contrôle suivant (à 90 s) tombe pendant l'envoi.
-            int port = FreePort(), pushes = 0;
+            int port, pushes = 0;
             bool released = false;
-            var slow = new HttpListener();
-            slow.Prefixes.Add("http://127.0.0.1:" + port + "/");
-            slow.Start();
+            var slow = Listen(out port);
             new Thread(() =>
             {
                 try
@@ -114,11 +121,9 @@ namespace DalteZa.Tests
             finally { Db.SetSetting("api.url", "http://127.0.0.1:" + ApiPort); }
             Assert.Equal(1, Outbox.Count());
             // Ce qui est mis en file pendant un envoi lent survit à l'enregistrement de Flush.
-            int port = FreePort();
-            var slow = new HttpListener();
-            slow.Prefixes.Add("http://127.0.0.1:" + port + "/");
-            slow.Start();
-            new Thread(() => { var c = slow.GetContext(); Outbox.Enqueue("/api/pos/z-close", new { late = 1 }); c.Response.Close(); slow.Stop(); }).Start();
+            int port;
+            var slow = Listen(out port);
+            new Thread(() => { var c = slow.GetContext(); Outbox.Enqueue("/api/pos/z-close", new { late = 1 }); c.Response.Close(); slow.Stop(); }) { IsBackground = true }.Start();
             Db.SetSetting("api.url", "http://127.0.0.1:" + port);
             try { Assert.Equal(1, Outbox.Flush()); }
             finally { Db.SetSetting("api.url", "http://127.0.0.1:" + ApiPort); }
