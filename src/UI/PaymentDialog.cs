@@ -55,7 +55,9 @@ namespace GalviNix.Legacy.UI
                 render = () =>
                 {
                     // The same text boxes are re-added on each render, so amounts typed on one tab
-                    // survive a switch to another.
+                    // survive a switch to another; what the last render built is disposed.
+                    for (int i = body.Controls.Count - 1; i >= 0; i--)
+                        if (Array.IndexOf(new Control[] { tbCash, tbOtherAmt, tbOtherLbl, lblChange }, body.Controls[i]) < 0) body.Controls[i].Dispose();
                     body.Controls.Clear();
                     foreach (var kv in tabBtns)
                     {
