@@ -5,7 +5,7 @@ using GalviNix.Legacy.Core;
 
 namespace GalviNix.Legacy.Data
 {
-    /// <summary>v132 — offline catalogue cache. Catalogue, employees, tables, customers,
+    /// <summary>Offline catalogue cache. Catalogue, employees, tables, customers,
     /// promotions, variants and combos kept as JSON snapshots in the data folder,
     /// to be read back when no connection is available.</summary>
     public static class LocalCache

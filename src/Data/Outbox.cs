@@ -5,7 +5,7 @@ using GalviNix.Legacy.Core;
 
 namespace GalviNix.Legacy.Data
 {
-    /// <summary>v132 — offline sale outbox. Requests made while the cloud API is
+    /// <summary>Offline sale outbox. Requests made while the cloud API is
     /// unreachable are queued here (JSON file in the data folder) with their path
     /// and body, and posted again by Flush.</summary>
     public static class Outbox

@@ -5,7 +5,7 @@ using GalviNix.Legacy.Net;
 namespace GalviNix.Legacy.Services
 {
     /// <summary>
-    /// Multi-POS awareness (v137). Tables are a shared floor plan, so one register
+    /// Multi-POS awareness. Tables are a shared floor plan, so one register
     /// must SEE when another one is serving a table before anyone seats a diner
     /// there. Two layers:
     ///   1. LAN   — PeerLan, same-subnet machines.
