@@ -82,7 +82,7 @@ namespace GalviNix.Legacy.Peripherals
                 return d.PrintNormal(2, text) == 0;
             }
             catch { return false; }
-            finally { Opos.Close((object)obj); }
+            finally { Opos.Close(obj); }
         }
 
         // Open drawer through a CashDrawer OPOS device.
@@ -96,7 +96,7 @@ namespace GalviNix.Legacy.Peripherals
                 return d.OpenDrawer() == 0;
             }
             catch { return false; }
-            finally { Opos.Close((object)obj); }
+            finally { Opos.Close(obj); }
         }
 
         // Read weight through a Scale OPOS device.
@@ -111,7 +111,7 @@ namespace GalviNix.Legacy.Peripherals
                 return d.ReadWeight(out w, 5000) == 0 ? w : -1;
             }
             catch { return -1; }
-            finally { Opos.Close((object)obj); }
+            finally { Opos.Close(obj); }
         }
     }
 }

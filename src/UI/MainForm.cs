@@ -70,10 +70,9 @@ namespace GalviNix.Legacy.UI
             while (_products.Controls.Count > 0) _products.Controls[0].Dispose();
             foreach (var p in LocalCache.GetProducts())
             {
-                var prod = p;
                 var b = new Button { Width = 140, Height = 80, Margin = new Padding(6), Text = F(p, "name") + "\r\n" + Num(p, "price").ToString("0.00", CultureInfo.InvariantCulture) + " €" };
                 Theme.Flat(b, Theme.Surface, Theme.Text, 11f, true); b.FlatAppearance.BorderSize = 1; b.FlatAppearance.BorderColor = Theme.Border; Theme.Round(b, 10);
-                b.Click += (s, e) => { if (Ensure()) { Store.AddItem(_order, F(prod, "id"), F(prod, "name"), 1, (double)Num(prod, "price")); ShowOrder(); } };
+                b.Click += (s, e) => { if (Ensure()) { Store.AddItem(_order, F(p, "id"), F(p, "name"), 1, (double)Num(p, "price")); ShowOrder(); } };
                 _products.Controls.Add(b);
             }
             if (_products.Controls.Count == 0) _products.Controls.Add(new Label { Text = "Catalogue vide (synchronisation en attente).", AutoSize = true, ForeColor = Theme.Muted, Margin = new Padding(14) });
@@ -161,10 +160,9 @@ namespace GalviNix.Legacy.UI
                 var grid = new FlowLayoutPanel { Dock = DockStyle.Fill, AutoScroll = true, Padding = new Padding(12) };
                 foreach (var t in tables)
                 {
-                    var tt = t;
                     var b = new Button { Width = 96, Height = 56, Margin = new Padding(4), Text = F(t, "name") };
                     Theme.Flat(b, Theme.Bg, Theme.Text, 12f, true); Theme.Round(b, 8);
-                    b.Click += (s, e) => { chosen = tt; f.DialogResult = DialogResult.OK; f.Close(); };
+                    b.Click += (s, e) => { chosen = t; f.DialogResult = DialogResult.OK; f.Close(); };
                     grid.Controls.Add(b);
                 }
                 if (tables.Count == 0) grid.Controls.Add(new Label { Text = "Aucune table libre.", AutoSize = true, ForeColor = Theme.Muted });

@@ -74,10 +74,9 @@ namespace GalviNix.Legacy.UI
                         decimal[] denoms = new[] { total, 5m, 10m, 20m, 50m };
                         foreach (var d in denoms)
                         {
-                            var q = d;
                             var b = new Button { Width = 72, Height = 30, Margin = new Padding(2), Text = d == total ? "Exact" : d.ToString("0") + "€" };
                             Theme.Flat(b, Theme.Bg, Theme.Text, 10f, true); b.FlatAppearance.BorderSize = 1; b.FlatAppearance.BorderColor = Theme.Border; Theme.Round(b, 6);
-                            b.Click += (s, e) => { tbCash.Text = q.ToString("0.00", System.Globalization.CultureInfo.InvariantCulture); recompute(); };
+                            b.Click += (s, e) => { tbCash.Text = d.ToString("0.00", System.Globalization.CultureInfo.InvariantCulture); recompute(); };
                             quick.Controls.Add(b);
                         }
                         body.Controls.Add(quick);

@@ -36,12 +36,11 @@ namespace GalviNix.Legacy.UI
                 var quick = new FlowLayoutPanel { Left = 24, Top = 168, Width = 332, Height = 44, BackColor = Theme.Surface };
                 foreach (int raccourci in new[] { 5, 10, 15, 20, 50 })
                 {
-                    var r = raccourci;
                     var b = new Button { Width = 58, Height = 38, Margin = new Padding(2), Text = raccourci.ToString() };
                     Theme.Flat(b, Theme.Bg, Theme.Text, 11f, true); b.FlatAppearance.BorderSize = 1; b.FlatAppearance.BorderColor = Theme.Border; Theme.Round(b, 6);
                     // Shortcuts only set the number. Whether 10 means 10 % or 10 € depends on the
                     // selected type.
-                    b.Click += (s, e) => tb.Text = r.ToString();
+                    b.Click += (s, e) => tb.Text = raccourci.ToString();
                     quick.Controls.Add(b);
                 }
                 dlg.Controls.Add(quick);

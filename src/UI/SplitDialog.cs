@@ -133,8 +133,7 @@ namespace GalviNix.Legacy.UI
                     var parts = new decimal[people];
                     foreach (var cb in combos)
                     {
-                        int idx = cb.SelectedIndex;
-                        parts[idx] += (decimal)cb.Tag;
+                        parts[cb.SelectedIndex] += (decimal)cb.Tag;
                     }
                     return parts;
                 }

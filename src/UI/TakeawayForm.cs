@@ -88,14 +88,13 @@ public class TakeawayForm : Form {
         var close = new Button { Left = 178, Top = 100, Width = 46, Height = 34, Text = "✕" };
         Theme.Flat(close, Theme.Primary, Color.White, 11f, true); Theme.Round(close, 8);
 
-        // The handlers capture these per-card locals, so each card's buttons act on that card's
+        // The handlers capture this card's id and cust, so each card's buttons act on that card's
         // own order and customer.
-        string cid = id, ccust = cust;
-        take.Click += (s, e) => { SelectedOrderId = cid; SelectedCustomer = ccust; DialogResult = DialogResult.OK; Close(); };
+        take.Click += (s, e) => { SelectedOrderId = id; SelectedCustomer = cust; DialogResult = DialogResult.OK; Close(); };
         // Reload re-reads the store and rebuilds every card, so the grid reflects the new status
         // at once instead of waiting for the next tick.
-        ready.Click += (s, e) => { Store.SetOrderStatus(cid, "ready"); Reload(); };
-        close.Click += (s, e) => { Store.SetOrderStatus(cid, "closed"); Reload(); };
+        ready.Click += (s, e) => { Store.SetOrderStatus(id, "ready"); Reload(); };
+        close.Click += (s, e) => { Store.SetOrderStatus(id, "closed"); Reload(); };
 
         card.Controls.Add(take); card.Controls.Add(ready); card.Controls.Add(close);
         // The bar is added last so it docks first along the left edge; the other controls are
