@@ -106,20 +106,20 @@ namespace GalviNix.Legacy.UI
                 dlg.StartPosition = FormStartPosition.CenterParent; dlg.Width = 380; dlg.Height = 230;
                 dlg.MaximizeBox = false; dlg.MinimizeBox = false; dlg.BackColor = Theme.Bg; dlg.Font = Theme.UI(10.0f);
                 dlg.Controls.Add(new Label { Left = 18, Top = 14, Width = 340, Text = "Nom", ForeColor = Theme.Muted });
-                var tbN = new TextBox { Left = 18, Top = 36, Width = 330, Font = Theme.UI(12.0f), BorderStyle = BorderStyle.FixedSingle };
+                var tbName = new TextBox { Left = 18, Top = 36, Width = 330, Font = Theme.UI(12.0f), BorderStyle = BorderStyle.FixedSingle };
                 dlg.Controls.Add(new Label { Left = 18, Top = 72, Width = 340, Text = "Téléphone", ForeColor = Theme.Muted });
-                var tbP = new TextBox { Left = 18, Top = 94, Width = 330, Font = Theme.UI(12.0f), BorderStyle = BorderStyle.FixedSingle };
+                var tbPhone = new TextBox { Left = 18, Top = 94, Width = 330, Font = Theme.UI(12.0f), BorderStyle = BorderStyle.FixedSingle };
                 var ok = new Button { Left = 148, Top = 140, Width = 100, Height = 38, Text = "Créer", DialogResult = DialogResult.OK };
                 Theme.Flat(ok, Theme.Primary, Color.White, 11.0f, true); Theme.Round(ok, 8);
                 var cancel = new Button { Left = 254, Top = 140, Width = 94, Height = 38, Text = "Annuler", DialogResult = DialogResult.Cancel };
                 Theme.Flat(cancel, Theme.Surface, Theme.Text, 11.0f, true); cancel.FlatAppearance.BorderSize = 1; cancel.FlatAppearance.BorderColor=Theme.Border; Theme.Round(cancel, 8);
-                dlg.Controls.Add(tbN); dlg.Controls.Add(tbP); dlg.Controls.Add(ok); dlg.Controls.Add(cancel);
+                dlg.Controls.Add(tbName); dlg.Controls.Add(tbPhone); dlg.Controls.Add(ok); dlg.Controls.Add(cancel);
                 dlg.AcceptButton = ok; dlg.CancelButton = cancel;
                 // A blank or whitespace-only name aborts without calling the API, just like
                 // Cancel.
-                if (dlg.ShowDialog() != DialogResult.OK || tbN.Text.Trim() == "") return null;
+                if (dlg.ShowDialog() != DialogResult.OK || tbName.Text.Trim() == "") return null;
                 var res = ApiClient.Post("/api/customers", new Dictionary<string, object>
-                { { "full_name", tbN.Text.Trim() }, { "phone", tbP.Text.Trim() } }, true);
+                { { "full_name", tbName.Text.Trim() }, { "phone", tbPhone.Text.Trim() } }, true);
                 if (!res.Ok)
                 {
                     MessageBox.Show("Création client impossible (hors-ligne ?).", "Client");
@@ -137,7 +137,7 @@ namespace GalviNix.Legacy.UI
                 // as a string, like the other fields the list displays.
                 return new Dictionary<string, object>
                 {
-                    { "id", id }, { "full_name", tbN.Text.Trim() }, { "phone", tbP.Text.Trim() }, { "loyalty_points", "0" }
+                    { "id", id }, { "full_name", tbName.Text.Trim() }, { "phone", tbPhone.Text.Trim() }, { "loyalty_points", "0" }
                 };
             }
         }

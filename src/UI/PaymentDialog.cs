@@ -123,29 +123,29 @@ namespace GalviNix.Legacy.UI
                 // The amounts are parsed again from the boxes on validation, not taken from the
                 // preview label.
                 decimal.TryParse((tbCash.Text ?? "").Replace(',', '.'), System.Globalization.NumberStyles.Any,
-                    System.Globalization.CultureInfo.InvariantCulture, out decimal c1);
+                    System.Globalization.CultureInfo.InvariantCulture, out decimal cashGiven);
                 decimal.TryParse((tbOtherAmt.Text ?? "").Replace(',', '.'), System.Globalization.NumberStyles.Any,
-                    System.Globalization.CultureInfo.InvariantCulture, out decimal o1);
+                    System.Globalization.CultureInfo.InvariantCulture, out decimal otherTyped);
                 switch (res.Method)
                 {
                     case "cash":
                         // Short cash refuses the payment outright; the dialog is not reopened.
-                        if (c1 < total) { MessageBox.Show("Montant espèces insuffisant.", title); res.Ok = false; return res; }
+                        if (cashGiven < total) { MessageBox.Show("Montant espèces insuffisant.", title); res.Ok = false; return res; }
                         // Cash records the total taken, not the amount handed over. With 50 given
                         // for 37.40, Cash is 37.40 and Change is 12.60.
-                        res.Cash = total; res.Change = c1 - total; break;
+                        res.Cash = total; res.Change = cashGiven - total; break;
                     case "card":
                         res.Card = total; break;
                     case "mixed":
                         // Mixed cash that covers the total is recorded as a plain cash payment.
                         // For example, 40 given for 37.40 becomes cash with 2.60 change.
-                        if (c1 >= total) { res.Method = "cash"; res.Cash = total; res.Change = c1 - total; break; }
+                        if (cashGiven >= total) { res.Method = "cash"; res.Cash = total; res.Change = cashGiven - total; break; }
                         // With 20 cash on 37.40, Card is 17.40.
-                        res.Cash = c1; res.Card = total - c1; break;
+                        res.Cash = cashGiven; res.Card = total - cashGiven; break;
                     case "other":
                         // The amount typed is paid by the other means, up to the total; as in mixed,
                         // the rest goes on card. With 5 typed on 12, Other is 5 and Card 7.
-                        res.Other = Math.Min(o1, total); res.Card = total - res.Other; res.OtherLabel = tbOtherLbl.Text.Trim(); break;
+                        res.Other = Math.Min(otherTyped, total); res.Card = total - res.Other; res.OtherLabel = tbOtherLbl.Text.Trim(); break;
                 }
                 res.Ok = true;
                 return res;

@@ -76,7 +76,7 @@ namespace GalviNix.Legacy.UI
             // Falls back to the raw table id when the server gives no table name; with neither,
             // the title shows a short order id.
             if (table == "") table = ApiClient.Field(o, "table_id");
-            string customer = ApiClient.Field(o, "note");
+            string note = ApiClient.Field(o, "note");
             int mins = AgeMinutes(ApiClient.Field(o, "created_at"));
             // Age colour bands: under 5 minutes green, under 10 amber, 10 or more red.
             Color tone = mins < 5 ? Theme.Green : (mins < 10 ? Color.FromArgb(0xD9, 0x77, 0x06) : Theme.Danger);
@@ -88,7 +88,7 @@ namespace GalviNix.Legacy.UI
             int shown = Math.Min(items.Count, 6);
             // Card height grows with the visible item rows, the overflow row and the note. Example:
             // 4 items and a note give 150 + 4 × 20 + 24 = 254 pixels.
-            int h = 150 + shown * rowH + (items.Count > shown ? rowH : 0) + (customer == "" ? 0 : 24);
+            int h = 150 + shown * rowH + (items.Count > shown ? rowH : 0) + (note == "" ? 0 : 24);
 
             Panel card = new Panel { Width = w, Height = h, Margin = new Padding(0, 0, 16, 16), BackColor = Theme.Surface };
             Theme.Round(card, 12);
@@ -109,9 +109,9 @@ namespace GalviNix.Legacy.UI
                 card.Controls.Add(new Label { Left = 16, Top = y, AutoSize = true, Font = Theme.UI(9f, FontStyle.Italic), ForeColor = Theme.Muted, Text = "+ " + (items.Count - shown) + " article(s)…" });
                 y += rowH;
             }
-            if (customer != "")
+            if (note != "")
             {
-                card.Controls.Add(new Label { Left = 16, Top = y, Width = w - 30, Height = 22, Font = Theme.UI(9f, FontStyle.Italic), ForeColor = Theme.Muted, Text = "📝 " + customer, AutoEllipsis = true });
+                card.Controls.Add(new Label { Left = 16, Top = y, Width = w - 30, Height = 22, Font = Theme.UI(9f, FontStyle.Italic), ForeColor = Theme.Muted, Text = "📝 " + note, AutoEllipsis = true });
                 y += 24;
             }
 

@@ -71,12 +71,12 @@ namespace GalviNix.Legacy.UI
                         area.Controls.Add(new Label { Left = 0, Top = 24, Width = 100, Height = 22, Text = "Personnes :", ForeColor = Theme.Muted });
                         nud.Left = 100; nud.Top = 20; nud.Width = 70;
                         area.Controls.Add(nud);
-                        var ch = new FlowLayoutPanel { Left = 0, Top = 54, Width = 472, Height = 286, AutoScroll = true, FlowDirection = FlowDirection.TopDown, WrapContents = false, BackColor = Theme.Surface };
+                        var rows = new FlowLayoutPanel { Left = 0, Top = 54, Width = 472, Height = 286, AutoScroll = true, FlowDirection = FlowDirection.TopDown, WrapContents = false, BackColor = Theme.Surface };
                         int n = (int)nud.Value;
                         foreach (var kv in lines)
                         {
-                            var cw = new Panel { Width = 446, Height = 36 };
-                            cw.Controls.Add(new Label { Left = 0, Top = 8, Width = 300, Height = 22, Text = kv.Key + "  (" + kv.Value.ToString("0.00") + " €)", ForeColor = Theme.Text, AutoEllipsis = true });
+                            var row = new Panel { Width = 446, Height = 36 };
+                            row.Controls.Add(new Label { Left = 0, Top = 8, Width = 300, Height = 22, Text = kv.Key + "  (" + kv.Value.ToString("0.00") + " €)", ForeColor = Theme.Text, AutoEllipsis = true });
                             var cb = new ComboBox { Left = 320, Top = 4, Width = 110, DropDownStyle = ComboBoxStyle.DropDownList, Font = Theme.UI(10) };
                             // The choices run "Pers. 1" to "Pers. n", so each SelectedIndex maps
                             // directly to a slot in the result array.
@@ -86,10 +86,10 @@ namespace GalviNix.Legacy.UI
                             // unboxes it with a decimal cast, so it must stay that type.
                             cb.Tag = kv.Value;
                             combos.Add(cb);
-                            cw.Controls.Add(cb);
-                            ch.Controls.Add(cw);
+                            row.Controls.Add(cb);
+                            rows.Controls.Add(row);
                         }
-                        area.Controls.Add(ch);
+                        area.Controls.Add(rows);
                     }
                 };
                 bPerson.Click += delegate { mode = "person"; render(); };
