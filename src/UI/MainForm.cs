@@ -215,7 +215,7 @@ namespace GalviNix.Legacy.UI
             var items = Items();
             if (items.Count == 0) return;
             var p = PaymentDialog.Ask(Due(items, out promo, out disc));
-            if (p.Ok && Charge(p)) Finish(new List<PayResult> { p });
+            if (p.Ok && Charge(p)) Finish(new List<PayResult> { p }, items, promo, disc);
         }
 
         void Group()
@@ -238,7 +238,7 @@ namespace GalviNix.Legacy.UI
                 if (!p.Ok || !Charge(p)) return;
                 pays.Add(p);
             }
-            Finish(pays);
+            Finish(pays, items, promo, disc);
         }
 
         /// <summary>A card part is confirmed, then sent to the terminal; a refusal is shown and nothing is recorded.</summary>
@@ -252,11 +252,9 @@ namespace GalviNix.Legacy.UI
             return false;
         }
 
-        void Finish(List<PayResult> pays)
+        /// <summary>Records and prints the sale with the lines, promotions and discount it was charged on.</summary>
+        void Finish(List<PayResult> pays, List<Dictionary<string, object>> items, decimal promo, decimal disc)
         {
-            decimal promo, disc;
-            var items = Items();
-            Due(items, out promo, out disc);
             decimal cash = pays.Sum(p => p.Cash), card = pays.Sum(p => p.Card), other = pays.Sum(p => p.Other), change = pays.Sum(p => p.Change);
             Store.RecordPayment(_order, cash, card, other);
             var ctx = new TicketCtx
