@@ -287,7 +287,7 @@ namespace GalviNix.Legacy.UI
 
         static decimal LineTotal(Dictionary<string, object> it) { return Num(it, "qty") * Num(it, "unit_price"); }
         static string Money(decimal v) { return v.ToString("0.00", CultureInfo.InvariantCulture) + " €"; }
-        static string F(Dictionary<string, object> m, string k) { object v; return (m != null && m.TryGetValue(k, out v) && v != null) ? v.ToString() : ""; }
+        static string F(Dictionary<string, object> m, string k) { return ApiClient.Field(m, k); }
         static decimal Num(Dictionary<string, object> m, string k) { decimal v; return decimal.TryParse(F(m, k), NumberStyles.Any, CultureInfo.InvariantCulture, out v) ? v : 0m; }
     }
 }
